@@ -111,12 +111,12 @@ internal static class PullTransaction
 
         switch (plan.Status)
         {
-            case PlanStatus.InventoryCovers:
+            case PlanStatus.NothingNeeded:
                 return PullOutcome.Covered;
-            case PlanStatus.NoRoom:
+            case PlanStatus.NoSpace:
                 Tell(player, "$inventory_full");
                 return PullOutcome.Unavailable;
-            case PlanStatus.NotEnough:
+            case PlanStatus.Missing:
                 return PullOutcome.Unavailable;
             default:
                 return Execute(player, sources, plan, needs, rerun);
@@ -153,12 +153,12 @@ internal static class PullTransaction
             var plan = PullPlanner.Build(one, new Dictionary<string, int>(),
                 ToPlanSources(sources, one), CapacityOf(player, one));
             // No room for one candidate means no room for the others, so the search stops here.
-            if (plan.Status == PlanStatus.NoRoom)
+            if (plan.Status == PlanStatus.NoSpace)
             {
                 Tell(player, "$inventory_full");
                 return PullOutcome.Unavailable;
             }
-            if (plan.Status == PlanStatus.Pull)
+            if (plan.Status == PlanStatus.Ready)
                 return Execute(player, sources, plan, one, rerun);
         }
 

@@ -94,8 +94,8 @@ namespace PeldeBex.ZoneStorage.Patches
                 ZoneSet zones = ZoneResolver.ForBuilding(piece, __instance.transform.position, position);
                 // The callback captures the frozen pose and runs only once the materials arrive.
                 PullOutcome outcome = PullTransaction.TryStart(__instance, zones, needs, () => PlaceAfterPull(piece, position, rotation));
-                // NotDrafted hands the attempt back to the game, which shows its own refusal.
-                if (outcome == PullOutcome.NotDrafted) return true;
+                // Covered hands the attempt back to the game, which places the piece from the inventory.
+                if (outcome == PullOutcome.Covered) return true;
                 if (outcome == PullOutcome.Unavailable)
                     __instance.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
                 // The original is skipped either way; the piece is placed later by PlaceAfterPull,

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 
 namespace PeldeBex.Core;
@@ -36,4 +38,97 @@ internal static class DescribeIndex
     /// Length is the number of slots, not a slot: slots run from 0 to 5.
     /// </summary>
     public const int TypeName = 0, Default = 1, Description = 2, Acceptable = 3, Min = 4, Max = 5, Length = 6;
+}
+
+/// <summary>
+/// The dictionary a config manager reads, one entry per ConfigApiNames key. A change request is
+/// validated here; the server or single player sets the file value, a client sends it to the
+/// server when this player is an admin, and the server checks it again before it sets its override.
+/// </summary>
+internal static class ConfigApi
+{
+    public const int Version = 1;
+    public const string Ok = "ok";
+    public const string Sent = "sent";
+
+    private static string _lastResult = "";
+    private static event Action<string, string> Result;
+
+    public static Dictionary<string, object> Build(SyncedConfig synced)
+    {
+        ModInfo mod = synced.Mod;
+        return new Dictionary<string, object>
+        {
+            { ConfigApiNames.ApiVersion, Version },
+            { ConfigApiNames.Guid, mod.Guid },
+            { ConfigApiNames.Name, mod.Name },
+            { ConfigApiNames.ModVersion, mod.Version },
+            { ConfigApiNames.Active, new Func<bool>(() => VersionHandshake.SessionActive) },
+            { ConfigApiNames.Keys, new Func<string[]>(() => synced.Entries.Select(e => e.Key).ToArray()) },
+            { ConfigApiNames.Describe, new Func<string, string[]>(key => synced.Find(key)?.Describe()) },
+            { ConfigApiNames.Options, new Func<string, string[]>(key => synced.Find(key)?.Options()) },
+            { ConfigApiNames.Values, new Func<Dictionary<string, string>>(() => synced.Entries.ToDictionary(e => e.Key, e => e.EffectiveText())) },
+            { ConfigApiNames.Connected, new Func<bool>(() => ZNet.instance != null && ZNet.instance.GetServerPeer() != null) },
+            { ConfigApiNames.Role, new Func<string>(Role) },
+            { ConfigApiNames.World, new Func<string>(() => ZNet.instance != null ? ZNet.instance.GetWorldName() : "") },
+            { ConfigApiNames.CanChangeServer, new Func<bool>(CanChangeServer) },
+            { ConfigApiNames.Request, new Func<string, string, string>((key, text) => Request(synced, key, text)) },
+            { ConfigApiNames.LastResult, new Func<string>(() => _lastResult) },
+            { ConfigApiNames.OnResult, new Action<Action<string, string>>(handler => Result += handler) },
+            { ConfigApiNames.OnChanged, new Action<Action>(handler => synced.Changed += handler) },
+            { ConfigApiNames.ChangeCounter, new Func<int>(() => synced.ChangeCount) },
+        };
+    }
+
+    private static string Role()
+    {
+        if (ZNet.instance == null) return "none";
+        if (!ZNet.instance.IsServer()) return "client";
+        return ZNet.instance.GetPeers().Count > 0 ? "server" : "single";
+    }
+
+    private static bool CanChangeServer()
+    {
+        return ZNet.instance == null || ZNet.instance.LocalPlayerIsAdminOrHost();
+    }
+
+    private static string Request(SyncedConfig synced, string key, string text)
+    {
+        ISyncedEntry entry = synced.Find(key);
+        string canonical = null;
+        string refusal = entry == null ? "Unknown setting " + key + "." : entry.Validate(text, out canonical);
+        if (refusal.Length > 0) return TakeResult(key, refusal);
+        if (ZNet.instance == null || ZNet.instance.IsServer())
+        {
+            entry.SetFileValue(canonical);
+            return TakeResult(key, Ok);
+        }
+        ZNetPeer server = ZNet.instance.GetServerPeer();
+        if (server == null || !CanChangeServer()) return TakeResult(key, "Only an admin can change the server's settings.");
+        server.m_rpc.Invoke(synced.Mod.RpcName(VersionHandshake.RequestRpc), VersionHandshake.Result(key, canonical));
+        _lastResult = Sent;
+        return Sent;
+    }
+
+    // Server: the request of an admitted admin peer, validated again, becomes the server's override.
+    internal static string ApplyFromPeer(SyncedConfig synced, ZRpc rpc, string key, string text)
+    {
+        ZNetPeer peer = ZNet.instance.GetPeer(rpc);
+        if (peer == null || !VersionHandshake.Admitted(rpc) || !ZNet.instance.IsAdmin(peer.GetHostName()))
+            return "Only an admin can change the server's settings.";
+        ISyncedEntry entry = synced.Find(key);
+        string canonical = null;
+        string refusal = entry == null ? "Unknown setting " + key + "." : entry.Validate(text, out canonical);
+        if (refusal.Length > 0) return refusal;
+        entry.SetOverride(canonical);
+        Log.Info(peer.GetHostName() + " set " + key + " to " + canonical + ".");
+        return Ok;
+    }
+
+    internal static string TakeResult(string key, string result)
+    {
+        _lastResult = result;
+        Result?.Invoke(key, result);
+        return result;
+    }
 }
