@@ -41,10 +41,111 @@ namespace ZoneStorage.Example
             {
                 case "help": Console.WriteLine(Help); break;
                 case "frames": Host.Frames(w.Length > 1 ? int.Parse(w[1]) : 1); break;
+                case "inv": Show("Inventory", Player.GetInventory()); break;
+                case "chests": ListContainers(); break;
+                case "chest": Show(Containers()[int.Parse(w[1])].name, Containers()[int.Parse(w[1])].GetInventory()); break;
+                case "build": Build(w[1], Float(w[2]), Float(w[3]), w.Length > 4 ? Float(w[4]) : 0f); break;
+                case "craft": Craft(w[1], w.Length > 2 ? int.Parse(w[2]) : 1); break;
+                case "smelt": Act(() => { if (w[1] == "fuel") _world.Smelter.OnAddFuel(null, Player, null); else _world.Smelter.OnAddOre(null, Player, null); }); break;
+                case "fire": Act(() => _world.Fire.Interact(Player, false, false)); break;
+                case "cook": Act(() => { if (w[1] == "fuel") _world.Cooking.OnAddFuelSwitch(null, Player, null); else _world.Cooking.OnInteract(Player); }); break;
+                case "ferment": Act(() => _world.Fermenter.Interact(Player, false, false)); break;
+                case "stations":
+                    foreach (InputPiece station in new InputPiece[] { _world.Smelter, _world.Fire, _world.Cooking, _world.Fermenter })
+                        Console.WriteLine("  " + station.name + ": " + station.Describe());
+                    break;
+                case "rows": Rows(w[1], w[2]); break;
                 default: Console.WriteLine("Unknown line; type 'help'."); break;
             }
         }
 
-        private const string Help = "frames [n]   run n frames (default 1)\nquit         end";
+        private static Player Player { get { return Player.m_localPlayer; } }
+
+        private static float Float(string text) { return float.Parse(text, CultureInfo.InvariantCulture); }
+
+        // Runs a game action, a few frames for what it started, and prints the new center message.
+        private static void Act(Action action)
+        {
+            Player player = Player;
+            int seen = player.m_messages.Count;
+            action();
+            Host.Frames(5);
+            foreach (string message in player.m_messages.Skip(seen)) Console.WriteLine("  message: " + message);
+        }
+
+        private static List<Container> Containers()
+        {
+            return Host.Behaviours.OfType<Container>().Where(c => c != null).ToList();
+        }
+
+        private static void ListContainers()
+        {
+            List<Container> all = Containers();
+            for (int i = 0; i < all.Count; i++)
+                Console.WriteLine("  " + i + " " + all[i].name + " at " + all[i].transform.position + " owner " + all[i].m_nview.GetZDO().GetOwner()
+                    + ": " + Contents(all[i].GetInventory()));
+        }
+
+        private static string Contents(Inventory inventory)
+        {
+            var kinds = inventory.GetAllItems().GroupBy(i => Localization.instance.Localize(i.m_shared.m_name))
+                .Select(g => g.Key + " " + g.Sum(i => i.m_stack));
+            return string.Join(", ", kinds.DefaultIfEmpty("empty"));
+        }
+
+        private static void Show(string title, Inventory inventory) { Console.WriteLine("  " + title + ": " + Contents(inventory)); }
+
+        private static void Build(string piece, float x, float z, float yaw)
+        {
+            _world.Aim(piece, new Vector3(x, 0, z), Quaternion.Yaw(yaw));
+            Act(() => Console.WriteLine("  TryPlacePiece: " + Player.TryPlacePiece(_world.Prefabs[piece].GetComponent<Piece>())));
+            foreach (Piece placed in Piece.s_allPieces.Where(p => p.name.StartsWith(piece)))
+                Console.WriteLine("  " + placed.name + " at " + placed.transform.position + " facing " + placed.transform.rotation);
+        }
+
+        // Crafts at the workbench, as the player does with its crafting window open.
+        private static void Craft(string item, int count)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            Player.m_currentStation = _world.Workbench;
+            if (!InventoryGui.IsVisible()) gui.Show(null);
+            gui.m_selectedRecipe = new RecipeDataPair(_world.FindRecipe(item), null);
+            gui.m_multiCraftAmount = count;
+            if (count > 1) ZInput.m_held.Add("AltPlace");
+            Act(gui.OnCraftPressed);
+            ZInput.m_held.Remove("AltPlace");
+            gui.Hide();
+            Show("Inventory", Player.GetInventory());
+        }
+
+        private static void Rows(string kind, string name)
+        {
+            Player.m_currentStation = _world.Workbench;
+            if (kind == "piece")
+            {
+                _world.Aim(name, Player.transform.position, Quaternion.identity);
+                Hud.instance.SetupPieceInfo(_world.Prefabs[name].GetComponent<Piece>());
+                foreach (string row in World.Rows(Hud.instance.m_requirementItems)) Console.WriteLine("  " + row);
+                return;
+            }
+            Recipe recipe = _world.FindRecipe(name);
+            GameObject[] rows = InventoryGui.instance.m_recipeRequirementList;
+            for (int i = 0; i < rows.Length; i++)
+                if (i < recipe.m_resources.Length) InventoryGui.instance.SetupRequirement(rows[i].transform, recipe.m_resources[i], Player, true, 1, 1);
+                else rows[i].SetActive(false);
+            foreach (string row in World.Rows(rows)) Console.WriteLine("  " + row);
+        }
+
+        private const string Help = @"frames [n]                run n frames (default 1)
+inv | chests | chest N    the player's inventory, every container, container N
+build PIECE X Z [YAW]     place a piece with the hammer at (X, 0, Z)
+craft ITEM [COUNT]        craft at the workbench (COUNT > 1 holds AltPlace)
+smelt ore|fuel            use the smelter with nothing chosen
+fire                      use the campfire
+cook item|fuel            use the cooking station
+ferment                   use the fermenter
+stations                  what each station holds
+rows piece NAME | rows recipe ITEM   requirement rows with their colour
+quit                      end";
     }
 }
