@@ -55,6 +55,19 @@ namespace ZoneStorage.Example
                         Console.WriteLine("  " + station.name + ": " + station.Describe());
                     break;
                 case "rows": Rows(w[1], w[2]); break;
+                case "key": Act(() => ZInput.m_pressed.Add((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true))); break;
+                case "type": Act(() => TextInput.instance.OnEnter(string.Join(" ", w.Skip(1)))); break;
+                case "set": SetConfig(w[1], w[2], string.Join(" ", w.Skip(3))); break;
+                case "move": Player.transform.position = new Vector3(Float(w[1]), 0, Float(w[2])); break;
+                case "equip": Player.EquipItem(w[1] == "none" ? null : Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == w[1])); break;
+                case "give": World.Give(Player.GetInventory(), w[1], int.Parse(w[2])); break;
+                case "put":
+                    Player.GetInventory().AddItem(w[1], int.Parse(w[2]), 1, 0, 0L, "", new Vector2i(int.Parse(w[3]), int.Parse(w[4])), false, false, false);
+                    break;
+                case "lockcheck": Console.WriteLine("  bound: " + ZoneStorageControl.BindLockCheckForTest(typeof(LockCheck))); break;
+                case "lock": LockCheck.Locked.UnionWith(Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == w[1])); break;
+                case "storage": Storage(Float(w[1]), Float(w[2])); break;
+                case "show": ShowWorld(); break;
                 default: Console.WriteLine("Unknown line; type 'help'."); break;
             }
         }
@@ -136,6 +149,36 @@ namespace ZoneStorage.Example
             foreach (string row in World.Rows(rows)) Console.WriteLine("  " + row);
         }
 
+        private static void SetConfig(string section, string key, string value)
+        {
+            ConfigFile file = Chainloader.PluginInfos["com.garletor.peldebex.zonestorage"].Instance.Config;
+            ConfigEntryBase entry = file[section, key];
+            entry.SetSerializedValue(value);
+            Host.Frame();
+            Console.WriteLine("  " + section + "." + key + " = " + entry.GetSerializedValue());
+        }
+
+        private static void Storage(float x, float z)
+        {
+            var containers = new List<Container>();
+            var piles = new List<string>();
+            int count = ZoneStorageControl.StorageAt(new Vector3(x, 0, z), containers, piles);
+            Console.WriteLine("  StorageAt: " + count + " (lookup version " + ZoneStorageControl.StorageLookupVersion + ")");
+            for (int i = 0; i < containers.Count; i++)
+                Console.WriteLine("  " + containers[i].name + " at " + containers[i].transform.position + (piles[i] != null ? " pile of " + piles[i] : ""));
+        }
+
+        private static void ShowWorld()
+        {
+            foreach (CraftingStation station in CraftingStation.m_allStations.Where(s => s.m_areaMarker != null && s.m_areaMarker.activeSelf))
+                Console.WriteLine("  zone circle: " + station.name + " radius " + station.m_rangeBuild);
+            foreach (Chat.NpcText text in Chat.instance.m_npcTexts)
+                Console.WriteLine("  world text over " + text.m_talker.name + " at " + text.m_talker.transform.position + ": "
+                    + text.m_topic + " | " + text.m_text.Replace("\n", ", ") + " (" + (text.m_timeout - Time.time).ToString("0") + " s)");
+            if (TextInput.IsVisible()) Console.WriteLine("  prompt open: " + TextInput.instance.m_topic);
+            Console.WriteLine("  last message: " + Player.LastMessage());
+        }
+
         private const string Help = @"frames [n]                run n frames (default 1)
 inv | chests | chest N    the player's inventory, every container, container N
 build PIECE X Z [YAW]     place a piece with the hammer at (X, 0, Z)
@@ -145,6 +188,13 @@ fire                      use the campfire
 cook item|fuel            use the cooking station
 ferment                   use the fermenter
 stations                  what each station holds
+key KEY                   press a key for one frame (I deposit, O find, the ShowZonesKey)
+type TEXT                 answer the open text prompt (empty: just 'type')
+set SECTION KEY VALUE     set a config entry in the file
+move X Z | equip ITEM|none | give ITEM N | put ITEM N X Y   move or equip the player, add items
+lockcheck | lock ITEM     bind the stand-in lock check; lock the carried stacks of ITEM
+storage X Z               ZoneStorageControl.StorageAt a point
+show                      zone circles, world texts, open prompt, last message
 rows piece NAME | rows recipe ITEM   requirement rows with their colour
 quit                      end";
     }

@@ -286,6 +286,12 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        // The bound entry under a section and key, for the host's settings line.
+        public ConfigEntryBase this[string section, string key]
+        {
+            get { return _entries.First(e => e.Definition.Section == section && e.Definition.Key == key); }
+        }
+
         internal void OnSettingChanged()
         {
             if (SaveOnConfigSet) Save();
