@@ -68,6 +68,15 @@ namespace ZoneStorage.Example
                 case "lock": LockCheck.Locked.UnionWith(Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == w[1])); break;
                 case "storage": Storage(Float(w[1]), Float(w[2])); break;
                 case "show": ShowWorld(); break;
+                case "use": Act(() => Console.WriteLine("  Interact: " + Containers()[int.Parse(w[1])].Interact(Player, false, false))); break;
+                case "alt": Act(() => Console.WriteLine("  alt Interact: " + Containers()[int.Parse(w[1])].Interact(Player, false, true))); break;
+                case "close": InventoryGui.instance.Hide(); break;
+                case "hover": Console.WriteLine("  " + Containers()[int.Parse(w[1])].GetHoverText().Replace("\n", "\n  ")); break;
+                case "place": Console.WriteLine("  placed " + _world.Place(w[1], new Vector3(Float(w[2]), 0, Float(w[3]))).name); break;
+                case "drag": Drag(w[1], int.Parse(w[2])); break;
+                case "remove": Console.WriteLine("  CanBeRemoved: " + Containers()[int.Parse(w[1])].CanBeRemoved()); break;
+                case "mute": UserManagement.MuteList.Instance.Add(new Splatform.PlatformUserID(w[1])); break;
+                case "filter": UserManagement.RelationsManager.s_filtered.Add(new Splatform.PlatformUserID(w[1])); break;
                 default: Console.WriteLine("Unknown line; type 'help'."); break;
             }
         }
@@ -149,6 +158,20 @@ namespace ZoneStorage.Example
             foreach (string row in World.Rows(rows)) Console.WriteLine("  " + row);
         }
 
+        // Drags a carried stack into the open container's grid, at its first free slot.
+        private static void Drag(string item, int container)
+        {
+            Container target = Containers()[container];
+            InventoryGui gui = InventoryGui.instance;
+            if (gui.m_currentContainer != target) gui.Show(target);
+            ItemDrop.ItemData stack = Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == item);
+            Inventory into = target.GetInventory();
+            Vector2i free = Enumerable.Range(0, into.GetWidth() * into.GetHeight()).Select(i => new Vector2i(i % into.GetWidth(), i / into.GetWidth()))
+                .First(p => into.GetItemAt(p.x, p.y) == null);
+            Act(() => Console.WriteLine("  DropItem: " + gui.m_containerGrid.DropItem(Player.GetInventory(), stack, stack.m_stack, free)));
+            Show(target.name, into);
+        }
+
         private static void SetConfig(string section, string key, string value)
         {
             ConfigFile file = Chainloader.PluginInfos["com.garletor.peldebex.zonestorage"].Instance.Config;
@@ -194,6 +217,11 @@ set SECTION KEY VALUE     set a config entry in the file
 move X Z | equip ITEM|none | give ITEM N | put ITEM N X Y   move or equip the player, add items
 lockcheck | lock ITEM     bind the stand-in lock check; lock the carried stacks of ITEM
 storage X Z               ZoneStorageControl.StorageAt a point
+use N | alt N | close     use container N (opens it), alt-use it (label prompt), close the open one
+hover N | remove N        container N's hover text; whether it may be removed
+place PIECE X Z           place a piece directly (e.g. a pile: wood_stack, stone_pile, bar_copper_stack)
+drag ITEM N               drag the carried ITEM stack into container N
+mute USER | filter USER   mute a platform user; have their texts shown through the word filter
 show                      zone circles, world texts, open prompt, last message
 rows piece NAME | rows recipe ITEM   requirement rows with their colour
 quit                      end";

@@ -36,6 +36,9 @@ namespace ZoneStorage.Tests
                 field.SetValue(null, null);
             ((FaultLimit)typeof(Plugin).GetField("TickFaults", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Reset();
             BaggiLink.BindForTest(null);
+            // The pile map subscribes to the first Synced it sees; each start here makes a new one.
+            typeof(PeldeBex.ZoneStorage.Patches.WoodStackPatches).GetNestedType("SetupPrefabs", BindingFlags.NonPublic)
+                .GetField("_subscribed", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             BepInEx.Logging.Logger.Lines.Clear();
             BepInEx.Logging.Logger.Echo = false;
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "zonestorage-tests", Guid.NewGuid().ToString("N"));
