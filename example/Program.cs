@@ -77,6 +77,12 @@ namespace ZoneStorage.Example
                 case "remove": Console.WriteLine("  CanBeRemoved: " + Containers()[int.Parse(w[1])].CanBeRemoved()); break;
                 case "mute": UserManagement.MuteList.Instance.Add(new Splatform.PlatformUserID(w[1])); break;
                 case "filter": UserManagement.RelationsManager.s_filtered.Add(new Splatform.PlatformUserID(w[1])); break;
+                case "peer": AddPeer(w[1]); break;
+                case "owner":
+                    if (w.Length > 2) Containers()[int.Parse(w[1])].m_nview.GetZDO().SetOwner(long.Parse(w[2]));
+                    Console.WriteLine("  owner of " + w[1] + ": " + Containers()[int.Parse(w[1])].m_nview.GetZDO().GetOwner());
+                    break;
+                case "as": Net.RunAs(Net.Find(long.Parse(w[1])), () => Run(w.Skip(2).ToArray())); break;
                 default: Console.WriteLine("Unknown line; type 'help'."); break;
             }
         }
@@ -172,6 +178,18 @@ namespace ZoneStorage.Example
             Show(target.name, into);
         }
 
+        // Another player on another peer of this process, connected to this side as a client
+        // that runs the plug-in.
+        private static void AddPeer(string name)
+        {
+            long uid = Net.Sides.Max(side => side.Uid) + 1;
+            Side peer = Net.AddSide(uid, "Steam_765611000000000" + uid.ToString("00"), false, true);
+            _world.AddPlayer(peer, name, Player.transform.position + new Vector3(1, 0, 0));
+            Net.Connect(peer, _world.Main);
+            Host.Frames(3);
+            Console.WriteLine("  " + name + " is peer " + uid + " (" + peer.UserId + "), " + peer.Status);
+        }
+
         private static void SetConfig(string section, string key, string value)
         {
             ConfigFile file = Chainloader.PluginInfos["com.garletor.peldebex.zonestorage"].Instance.Config;
@@ -222,6 +240,9 @@ hover N | remove N        container N's hover text; whether it may be removed
 place PIECE X Z           place a piece directly (e.g. a pile: wood_stack, stone_pile, bar_copper_stack)
 drag ITEM N               drag the carried ITEM stack into container N
 mute USER | filter USER   mute a platform user; have their texts shown through the word filter
+peer NAME                 add a player on another peer (a client with the plug-in), connected here
+owner N [UID]             show container N's owner, or give it to peer UID
+as UID LINE               run a line as peer UID (its player, profile and user)
 show                      zone circles, world texts, open prompt, last message
 rows piece NAME | rows recipe ITEM   requirement rows with their colour
 quit                      end";

@@ -186,6 +186,16 @@ internal static class PullTransaction
             // A source whose container is gone is skipped. Its amount then simply goes unpulled.
             if (container == null) continue;
             var local = new Step { Container = container, Item = step.Item, Amount = step.Amount };
+            // A chest already asked for in this pull is handed over once: this step waits for
+            // that request's answer instead of sending a second one the owner would refuse.
+            var asked = active.Steps.Find(s => s.Container == container);
+            if (asked != null)
+            {
+                local.RequestId = asked.RequestId;
+                local.ContainerId = asked.ContainerId;
+                active.Steps.Add(local);
+                continue;
+            }
             if (OwnOrAsk(player, active, local))
             {
                 // No round trip needed: we own it, this client's ZDO is current.
@@ -256,27 +266,24 @@ internal static class PullTransaction
         var revision = pkg.ReadUInt();
 
         // The answer's sender is not checked: only a request id we sent and still wait for
-        // can match.
-        Step match = null;
-        if (_active != null)
-            foreach (var step in _active.Steps)
-                if (step.RequestId == requestId && step.State == StepState.Asked) { match = step; break; }
+        // can match. Every step of the pull that waits on that chest takes the answer.
+        var matches = _active != null
+            ? _active.Steps.FindAll(step => step.RequestId == requestId && step.State == StepState.Asked)
+            : new List<Step>();
 
-        if (match == null)
+        if (matches.Count == 0)
         {
             Log.Info($"Pull answer for request {requestId} (granted={granted}) with no pull waiting for it; nothing to do.");
             return;
         }
-        if (!granted)
+        if (!granted) Log.Debug($"Pull request {requestId} refused.");
+        foreach (var match in matches)
         {
-            Log.Debug($"Pull request {requestId} refused.");
             // A refused step counts as done with nothing moved. Finish then decides from the
             // inventory whether the pull came up short.
-            match.State = StepState.Done;
-            return;
+            match.Revision = revision;
+            match.State = granted ? StepState.Granted : StepState.Done;
         }
-        match.Revision = revision;
-        match.State = StepState.Granted;
     }
 
     private static void Finish()
