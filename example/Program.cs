@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using PeldeBex.Core;
 using PeldeBex.ZoneStorage;
 using StandIn;
 using UnityEngine;
@@ -83,6 +84,17 @@ namespace ZoneStorage.Example
                     Console.WriteLine("  owner of " + w[1] + ": " + Containers()[int.Parse(w[1])].m_nview.GetZDO().GetOwner());
                     break;
                 case "as": Net.RunAs(Net.Find(long.Parse(w[1])), () => Run(w.Skip(2).ToArray())); break;
+                case "connect": Connect(w[1]); break;
+                case "join": Join(); break;
+                case "leave":
+                    ZNet.instance.Shutdown();
+                    if (Net.Current == _world.Main) _world.Main.Server = true;
+                    Host.Frame();
+                    Console.WriteLine("  left; session active: " + VersionHandshake.SessionActive);
+                    break;
+                case "admin": ZNet.instance.m_adminList.Add(Net.Find(long.Parse(w[1])).UserId.ToString()); break;
+                case "settings": Settings(); break;
+                case "request": Request(w[1], string.Join(" ", w.Skip(2))); break;
                 default: Console.WriteLine("Unknown line; type 'help'."); break;
             }
         }
@@ -190,6 +202,60 @@ namespace ZoneStorage.Example
             Console.WriteLine("  " + name + " is peer " + uid + " (" + peer.UserId + "), " + peer.Status);
         }
 
+        // A client connecting here: one that runs the plug-in, one that does not, or one that
+        // sends another version's handshake.
+        private static void Connect(string kind)
+        {
+            long uid = Net.Sides.Max(side => side.Uid) + 1;
+            Side client = Net.AddSide(uid, "Steam_765611000000000" + uid.ToString("00"), false, kind == "mod");
+            if (kind == "other")
+                client.OnConnect = rpc =>
+                {
+                    var hello = new ZPackage();
+                    hello.Write("0.9.0");
+                    hello.Write(new byte[0]);
+                    rpc.Invoke(Plugin.Mod.RpcName("Handshake"), hello);
+                };
+            Net.Connect(client, Net.Current);
+            Host.Frames(3);
+            Console.WriteLine("  peer " + uid + " (" + kind + "): " + client.Status);
+        }
+
+        // This side joins a new server side, which runs the plug-in, as a client.
+        private static void Join()
+        {
+            long uid = Net.Sides.Max(side => side.Uid) + 1;
+            Side server = Net.AddSide(uid, "Steam_765611000000000" + uid.ToString("00"), true, true);
+            _world.Main.Server = false;
+            Net.Connect(_world.Main, server);
+            Console.WriteLine("  joining server " + uid + "; session active: " + VersionHandshake.SessionActive);
+            Host.Frames(3);
+            Console.WriteLine("  " + _world.Main.Status + "; session active: " + VersionHandshake.SessionActive);
+        }
+
+        private static T Api<T>(string name) { return (T)Plugin.Synced.Api[name]; }
+
+        private static void Settings()
+        {
+            Console.WriteLine("  role " + Api<Func<string>>(ConfigApiNames.Role)() + ", connected " + Api<Func<bool>>(ConfigApiNames.Connected)()
+                + ", active " + Api<Func<bool>>(ConfigApiNames.Active)() + ", world " + Api<Func<string>>(ConfigApiNames.World)()
+                + ", can change server " + Api<Func<bool>>(ConfigApiNames.CanChangeServer)());
+            foreach (KeyValuePair<string, string> value in Api<Func<Dictionary<string, string>>>(ConfigApiNames.Values)())
+            {
+                string[] slots = Api<Func<string, string[]>>(ConfigApiNames.Describe)(value.Key);
+                string text = value.Value.Length > 40 ? value.Value.Substring(0, 40) + "..." : value.Value;
+                Console.WriteLine("  " + value.Key + " = " + text + " (" + slots[DescribeIndex.TypeName]
+                    + (slots[DescribeIndex.Acceptable].Length > 0 ? ", " + slots[DescribeIndex.Acceptable] : "") + ")");
+            }
+        }
+
+        private static void Request(string key, string text)
+        {
+            Console.WriteLine("  Request: " + Api<Func<string, string, string>>(ConfigApiNames.Request)(key, text));
+            Host.Frames(3);
+            Console.WriteLine("  LastResult: " + Api<Func<string>>(ConfigApiNames.LastResult)() + "; changes so far " + Api<Func<int>>(ConfigApiNames.ChangeCounter)());
+        }
+
         private static void SetConfig(string section, string key, string value)
         {
             ConfigFile file = Chainloader.PluginInfos["com.garletor.peldebex.zonestorage"].Instance.Config;
@@ -243,6 +309,11 @@ mute USER | filter USER   mute a platform user; have their texts shown through t
 peer NAME                 add a player on another peer (a client with the plug-in), connected here
 owner N [UID]             show container N's owner, or give it to peer UID
 as UID LINE               run a line as peer UID (its player, profile and user)
+connect mod|plain|other   a client connects here: with the plug-in, without it, or with another version
+join | leave              join a new server (with the plug-in) as a client; leave the server
+admin UID                 put peer UID on the server's admin list
+settings                  the synced settings in force on this side, through the config API
+request KEY VALUE         ask for a change through the config API (e.g. request Zones.Deposit false)
 show                      zone circles, world texts, open prompt, last message
 rows piece NAME | rows recipe ITEM   requirement rows with their colour
 quit                      end";

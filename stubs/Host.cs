@@ -109,6 +109,7 @@ namespace StandIn
         public readonly LocalUser User = new LocalUser();
         public readonly List<ZNetPeer> Peers = new List<ZNetPeer>();
         public ZNet.ConnectionStatus Status;
+        public Action<ZRpc> OnConnect;
 
         public PlatformUserID UserId { get { return User.PlatformUserID; } }
     }
@@ -178,6 +179,8 @@ namespace StandIn
             client.Status = ZNet.ConnectionStatus.Connecting;
             RunAs(server, () => NewConnection(clientPeer));
             RunAs(client, () => NewConnection(serverPeer));
+            // What a client sends of its own before its peer info, such as another version's handshake.
+            if (client.OnConnect != null) RunAs(client, () => client.OnConnect(clientEnd));
             RunAs(client, () =>
             {
                 var pkg = new ZPackage();

@@ -5,8 +5,8 @@ namespace PeldeBex.Core;
 
 /// <summary>
 /// A setting kept in the local config file that the server can put in force on its clients.
-/// Value is the server's value while one is set and this side is not the server, else the
-/// override an admin set on the server, else the file value.
+/// On a client Value is the server's value while one is set, else the file value; on the server
+/// it is the override an admin set, else the file value.
 /// </summary>
 internal sealed class SyncedEntry<T> : ISyncedEntry
 {
@@ -36,7 +36,8 @@ internal sealed class SyncedEntry<T> : ISyncedEntry
     {
         get
         {
-            if (_hasServerValue && !IsServer) return _serverValue;
+            // Overrides are the server's own: a client reads the server's value or its file.
+            if (!IsServer) return _hasServerValue ? _serverValue : Entry.Value;
             return _hasOverride ? _override : Entry.Value;
         }
     }
