@@ -106,25 +106,23 @@ namespace ZoneStorage.Tests
             Assert.Equal("Bo's box", ZoneStorageControl.GetLabel(chest));
             Assert.Equal(bo.UserId.ToString(), chest.m_nview.GetZDO().GetString(Plugin.Mod.ZdoKey("LabelAuthor")));
 
-            var forged = new ZPackage();
-            forged.Write((byte)1);
-            forged.Write(chest.m_nview.GetZDO().m_uid);
-            forged.Write(world.Player.GetPlayerID());
-            forged.Write("Mine now");
-            forged.Write("");
-            Net.RunAs(bo, () => ZRoutedRpc.instance.InvokeRoutedRPC(world.Main.Uid, Plugin.Mod.RpcName("SetLabel"), forged));
+            void Label(Side from, long playerId, string text, string author)
+            {
+                var pkg = new ZPackage();
+                pkg.Write((byte)1);
+                pkg.Write(chest.m_nview.GetZDO().m_uid);
+                pkg.Write(playerId);
+                pkg.Write(text);
+                pkg.Write(author);
+                Net.RunAs(from, () => ZRoutedRpc.instance.InvokeRoutedRPC(world.Main.Uid, Plugin.Mod.RpcName("SetLabel"), pkg));
+            }
+            Label(bo, world.Player.GetPlayerID(), "Mine now", "");
             Host.Frames(2);
             Assert.Equal("Bo's box", ZoneStorageControl.GetLabel(chest));
             Assert.True(Start.Logged("is not the sender's own"));
 
             Side anonymous = Peer(world, 4, "Cy", "");
-            var unsigned = new ZPackage();
-            unsigned.Write((byte)1);
-            unsigned.Write(chest.m_nview.GetZDO().m_uid);
-            unsigned.Write(anonymous.Player.GetPlayerID());
-            unsigned.Write("Cy's box");
-            unsigned.Write("not-a-user");
-            Net.RunAs(anonymous, () => ZRoutedRpc.instance.InvokeRoutedRPC(world.Main.Uid, Plugin.Mod.RpcName("SetLabel"), unsigned));
+            Label(anonymous, anonymous.Player.GetPlayerID(), "Cy's box", "not-a-user");
             Host.Frames(2);
             Assert.Equal("Bo's box", ZoneStorageControl.GetLabel(chest));
             Assert.True(Start.Logged("the author is not a platform user ID"));
