@@ -50,6 +50,7 @@ internal static class ConfigApi
     public const int Version = 1;
     public const string Ok = "ok";
     public const string Sent = "sent";
+    private const string NotAdmin = "Only an admin can change the server's settings.";
 
     private static string _lastResult = "";
     private static event Action<string, string> Result;
@@ -92,11 +93,17 @@ internal static class ConfigApi
         return ZNet.instance == null || ZNet.instance.LocalPlayerIsAdminOrHost();
     }
 
+    // Empty when the key names a setting and the text is valid for it; the reason otherwise.
+    private static string Check(SyncedConfig synced, string key, string text, out ISyncedEntry entry, out string canonical)
+    {
+        entry = synced.Find(key);
+        canonical = null;
+        return entry == null ? "Unknown setting " + key + "." : entry.Validate(text, out canonical);
+    }
+
     private static string Request(SyncedConfig synced, string key, string text)
     {
-        ISyncedEntry entry = synced.Find(key);
-        string canonical = null;
-        string refusal = entry == null ? "Unknown setting " + key + "." : entry.Validate(text, out canonical);
+        string refusal = Check(synced, key, text, out ISyncedEntry entry, out string canonical);
         if (refusal.Length > 0) return TakeResult(key, refusal);
         if (ZNet.instance == null || ZNet.instance.IsServer())
         {
@@ -104,8 +111,8 @@ internal static class ConfigApi
             return TakeResult(key, Ok);
         }
         ZNetPeer server = ZNet.instance.GetServerPeer();
-        if (server == null || !CanChangeServer()) return TakeResult(key, "Only an admin can change the server's settings.");
-        server.m_rpc.Invoke(synced.Mod.RpcName(VersionHandshake.RequestRpc), VersionHandshake.Result(key, canonical));
+        if (server == null || !CanChangeServer()) return TakeResult(key, NotAdmin);
+        server.m_rpc.Invoke(synced.Mod.RpcName(VersionHandshake.RequestRpc), VersionHandshake.KeyText(key, canonical));
         _lastResult = Sent;
         return Sent;
     }
@@ -115,10 +122,8 @@ internal static class ConfigApi
     {
         ZNetPeer peer = ZNet.instance.GetPeer(rpc);
         if (peer == null || !VersionHandshake.Admitted(rpc) || !ZNet.instance.IsAdmin(peer.GetHostName()))
-            return "Only an admin can change the server's settings.";
-        ISyncedEntry entry = synced.Find(key);
-        string canonical = null;
-        string refusal = entry == null ? "Unknown setting " + key + "." : entry.Validate(text, out canonical);
+            return NotAdmin;
+        string refusal = Check(synced, key, text, out ISyncedEntry entry, out string canonical);
         if (refusal.Length > 0) return refusal;
         entry.SetOverride(canonical);
         Log.Info(peer.GetHostName() + " set " + key + " to " + canonical + ".");

@@ -83,7 +83,7 @@ internal static class VersionHandshake
     {
         string key = pkg.ReadString();
         string text = pkg.ReadString();
-        rpc.Invoke(_mod.RpcName(ResultRpc), Result(key, ConfigApi.ApplyFromPeer(_synced, rpc, key, text)));
+        rpc.Invoke(_mod.RpcName(ResultRpc), KeyText(key, ConfigApi.ApplyFromPeer(_synced, rpc, key, text)));
     }
 
     private static void RPC_ConfigResult(ZRpc rpc, ZPackage pkg)
@@ -91,11 +91,12 @@ internal static class VersionHandshake
         ConfigApi.TakeResult(pkg.ReadString(), pkg.ReadString());
     }
 
-    internal static ZPackage Result(string key, string result)
+    // A setting key and a text: a change request, or the answer to one.
+    internal static ZPackage KeyText(string key, string text)
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(key);
-        pkg.Write(result);
+        pkg.Write(text);
         return pkg;
     }
 
