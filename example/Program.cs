@@ -240,12 +240,15 @@ namespace ZoneStorage.Example
             Console.WriteLine("  role " + Api<Func<string>>(ConfigApiNames.Role)() + ", connected " + Api<Func<bool>>(ConfigApiNames.Connected)()
                 + ", active " + Api<Func<bool>>(ConfigApiNames.Active)() + ", world " + Api<Func<string>>(ConfigApiNames.World)()
                 + ", can change server " + Api<Func<bool>>(ConfigApiNames.CanChangeServer)());
-            foreach (KeyValuePair<string, string> value in Api<Func<Dictionary<string, string>>>(ConfigApiNames.Values)())
+            Dictionary<string, string> values = Api<Func<Dictionary<string, string>>>(ConfigApiNames.Values)();
+            foreach (string key in Api<Func<string[]>>(ConfigApiNames.Keys)())
             {
-                string[] slots = Api<Func<string, string[]>>(ConfigApiNames.Describe)(value.Key);
-                string text = value.Value.Length > 40 ? value.Value.Substring(0, 40) + "..." : value.Value;
-                Console.WriteLine("  " + value.Key + " = " + text + " (" + slots[DescribeIndex.TypeName]
-                    + (slots[DescribeIndex.Acceptable].Length > 0 ? ", " + slots[DescribeIndex.Acceptable] : "") + ")");
+                string[] slots = Api<Func<string, string[]>>(ConfigApiNames.Describe)(key);
+                string[] options = Api<Func<string, string[]>>(ConfigApiNames.Options)(key);
+                string text = values[key].Length > 40 ? values[key].Substring(0, 40) + "..." : values[key];
+                Console.WriteLine("  " + key + " = " + text + " (" + slots[DescribeIndex.TypeName]
+                    + (slots[DescribeIndex.Acceptable].Length > 0 ? ", " + slots[DescribeIndex.Acceptable] : "")
+                    + (options.Length > 0 ? ", options " + string.Join("|", options) : "") + ")");
             }
         }
 
@@ -312,7 +315,7 @@ as UID LINE               run a line as peer UID (its player, profile and user)
 connect mod|plain|other   a client connects here: with the plug-in, without it, or with another version
 join | leave              join a new server (with the plug-in) as a client; leave the server
 admin UID                 put peer UID on the server's admin list
-settings                  the synced settings in force on this side, through the config API
+settings                  the synced settings in force on this side, with options, through the config API
 request KEY VALUE         ask for a change through the config API (e.g. request Zones.Deposit false)
 show                      zone circles, world texts, open prompt, last message
 rows piece NAME | rows recipe ITEM   requirement rows with their colour

@@ -32,6 +32,7 @@ namespace ZoneStorage.Tests
             int changed = 0;
             Plugin.Synced.Changed += () => changed++;
             Plugin.Cfg.WoodStackWidth.SetFileValue("6");
+            Net.RunAs(bo, () => Host.Frame());
             Host.Frames(3);
             Assert.Equal(6, As(bo, () => Plugin.Cfg.WoodStackWidth.Value));
             Assert.Equal(2, changed);
@@ -88,6 +89,17 @@ namespace ZoneStorage.Tests
             Assert.Equal(counter + 1, Api<Func<int>>(ConfigApiNames.ChangeCounter)());
             Assert.Equal(new[] { key + "=ok" }, results);
             Assert.Equal(6, Plugin.Cfg.WoodStackWidth.Value);
+
+            // The host's own request comes after an admin's override and is the value in force.
+            Side bo = NetworkTests.Peer(world, 2, "Bo");
+            ZNet.instance.m_adminList.Add(bo.UserId.ToString());
+            Net.RunAs(bo, () => Api<Func<string, string, string>>(ConfigApiNames.Request)(key, "3"));
+            Host.Frames(3);
+            Assert.Equal(3, As(bo, () => Plugin.Cfg.WoodStackWidth.Value));
+            Assert.Equal("ok", Api<Func<string, string, string>>(ConfigApiNames.Request)(key, "6"));
+            Host.Frames(3);
+            Assert.Equal(6, Plugin.Cfg.WoodStackWidth.Value);
+            Assert.Equal(6, As(bo, () => Plugin.Cfg.WoodStackWidth.Value));
         }
 
         [Fact]

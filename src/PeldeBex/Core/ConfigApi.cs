@@ -107,6 +107,8 @@ internal static class ConfigApi
         if (refusal.Length > 0) return TakeResult(key, refusal);
         if (ZNet.instance == null || ZNet.instance.IsServer())
         {
+            // The host's own request is the value in force: an admin's override gives way to it.
+            if (entry.HasOverride) entry.SetOverride(null);
             entry.SetFileValue(canonical);
             return TakeResult(key, Ok);
         }

@@ -60,8 +60,8 @@ internal sealed class SyncedConfig
             ZPackage pkg = Pack(_toSend);
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
                 if (VersionHandshake.Admitted(peer.m_rpc)) peer.m_rpc.Invoke(Mod.RpcName(VersionHandshake.ValuesRpc), pkg);
+            _toSend.Clear();
         }
-        _toSend.Clear();
         if (!_changed) return;
         _changed = false;
         ChangeCount++;
