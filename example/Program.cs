@@ -46,7 +46,8 @@ namespace ZoneStorage.Example
                 case "chests": ListContainers(); break;
                 case "chest": Show(Containers()[int.Parse(w[1])].name, Containers()[int.Parse(w[1])].GetInventory()); break;
                 case "build": Build(w[1], Float(w[2]), Float(w[3]), w.Length > 4 ? Float(w[4]) : 0f); break;
-                case "craft": Craft(w[1], w.Length > 2 ? int.Parse(w[2]) : 1); break;
+                case "craft": Craft(w[1], w.Length > 2 ? int.Parse(w[2]) : 1, null); break;
+                case "upgrade": Upgrade(w[1]); break;
                 case "smelt": Act(() => { if (w[1] == "fuel") _world.Smelter.OnAddFuel(null, Player, null); else _world.Smelter.OnAddOre(null, Player, null); }); break;
                 case "fire": Act(() => _world.Fire.Interact(Player, false, false)); break;
                 case "cook": Act(() => { if (w[1] == "fuel") _world.Cooking.OnAddFuelSwitch(null, Player, null); else _world.Cooking.OnInteract(Player); }); break;
@@ -83,7 +84,10 @@ namespace ZoneStorage.Example
                     if (w.Length > 2) Containers()[int.Parse(w[1])].m_nview.GetZDO().SetOwner(long.Parse(w[2]));
                     Console.WriteLine("  owner of " + w[1] + ": " + Containers()[int.Parse(w[1])].m_nview.GetZDO().GetOwner());
                     break;
-                case "as": Net.RunAs(Net.Find(long.Parse(w[1])), () => Run(w.Skip(2).ToArray())); break;
+                case "as":
+                    if (Net.Find(long.Parse(w[1])) == null) Console.WriteLine("  there is no peer " + w[1]);
+                    else Net.RunAs(Net.Find(long.Parse(w[1])), () => Run(w.Skip(2).ToArray()));
+                    break;
                 case "connect": Connect(w[1]); break;
                 case "join": Join(); break;
                 case "leave":
@@ -144,18 +148,28 @@ namespace ZoneStorage.Example
         }
 
         // Crafts at the workbench, as the player does with its crafting window open.
-        private static void Craft(string item, int count)
+        private static void Craft(string item, int count, ItemDrop.ItemData upgrade)
         {
             InventoryGui gui = InventoryGui.instance;
             Player.m_currentStation = _world.Workbench;
             if (!InventoryGui.IsVisible()) gui.Show(null);
-            gui.m_selectedRecipe = new RecipeDataPair(_world.FindRecipe(item), null);
+            gui.m_selectedRecipe = new RecipeDataPair(_world.FindRecipe(item), upgrade);
             gui.m_multiCraftAmount = count;
             if (count > 1) ZInput.m_held.Add("AltPlace");
             Act(gui.OnCraftPressed);
             ZInput.m_held.Remove("AltPlace");
             gui.Hide();
             Show("Inventory", Player.GetInventory());
+        }
+
+        // The first carried stack of the item, selected for an upgrade of its recipe; the game
+        // offers no upgrade at the item's max quality.
+        private static void Upgrade(string item)
+        {
+            ItemDrop.ItemData carried = Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == item);
+            if (carried.m_quality < carried.m_shared.m_maxQuality) Craft(item, 1, carried);
+            else Console.WriteLine("  " + item + " is at its max quality; there is no upgrade");
+            Console.WriteLine("  " + item + " quality " + carried.m_quality);
         }
 
         private static void Rows(string kind, string name)
@@ -293,6 +307,7 @@ namespace ZoneStorage.Example
 inv | chests | chest N    the player's inventory, every container, container N
 build PIECE X Z [YAW]     place a piece with the hammer at (X, 0, Z)
 craft ITEM [COUNT]        craft at the workbench (COUNT > 1 holds AltPlace)
+upgrade ITEM              upgrade the first carried ITEM at the workbench, one quality up
 smelt ore|fuel            use the smelter with nothing chosen
 fire                      use the campfire
 cook item|fuel            use the cooking station

@@ -32,28 +32,19 @@ public class Game : MonoBehaviour
     public void Awake() { instance = this; }
     public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
 
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool cheated = false)
-    {
-        m_playerProfile.m_playerStats.TryGetValue(stat, out float had);
-        m_playerProfile.m_playerStats[stat] = had + amount;
-    }
+    // Player stats are not kept in the stand-in.
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool cheated = false) { }
 }
 
 public class PlayerProfile
 {
     public static bool s_bypassCheatChecks;
     public long m_playerID;
-    public readonly Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
-    public readonly Dictionary<string, float> m_buildPiecesPlaced = new Dictionary<string, float>();
 
     public PlayerProfile(long playerID) { m_playerID = playerID; }
     public long GetPlayerID() { return m_playerID; }
 
-    public void IncrementStatBuildPiecePlaced(string pieceName, float amount, bool cheated)
-    {
-        m_buildPiecesPlaced.TryGetValue(pieceName, out float had);
-        m_buildPiecesPlaced[pieceName] = had + amount;
-    }
+    public void IncrementStatBuildPiecePlaced(string pieceName, float amount, bool cheated) { }
 }
 
 public class ZoneSystem
@@ -64,7 +55,6 @@ public class ZoneSystem
     public ZoneSystem() { instance = this; }
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
     public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
-    public void SetGlobalKey(GlobalKeys key) { m_globalKeys.Add(key.ToString().ToLowerInvariant()); }
 }
 
 public class DLCMan
@@ -130,9 +120,7 @@ public class Player : Humanoid
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     public float m_lastToolUseTime;
     public int m_buildRemoveDebt;
-    public float m_stamina = 100f;
     public CraftingStation m_currentStation;
-    public readonly Dictionary<Skills.SkillType, float> m_skills = new Dictionary<Skills.SkillType, float>();
 
     public void SetPlayerID(long playerID)
     {
@@ -147,14 +135,11 @@ public class Player : Humanoid
     public bool TakeInput() { return !TextInput.IsVisible() && !InventoryGui.IsVisible(); }
     public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
     public float GetBuildStamina() { return 10f; }
-    public void UseStamina(float v) { m_stamina -= v; }
+    // Stamina and skills are not kept in the stand-in.
+    public void UseStamina(float v) { }
     public float GetPlaceDurability(ItemDrop.ItemData tool) { return tool.m_shared.m_useDurabilityDrain; }
 
-    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
-    {
-        m_skills.TryGetValue(skill, out float had);
-        m_skills[skill] = had + value;
-    }
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
 
     // A build tool in the right hand puts the player in build mode.
     public override void EquipItem(ItemDrop.ItemData item)
@@ -496,8 +481,7 @@ public class Hud : MonoBehaviour
 
     public class BuildUI
     {
-        public readonly List<string> m_recentPieces = new List<string>();
-        public void AddRecentPiece(Piece piece) { m_recentPieces.Add(piece.m_name); }
+        public void AddRecentPiece(Piece piece) { }
     }
 
     public void Awake()
@@ -569,8 +553,10 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
 
+    // Showing a container closes the one shown before.
     public void Show(Container container)
     {
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_visible = true;
         m_playerGrid.m_inventory = Player.m_localPlayer.GetInventory();
         m_currentContainer = container;

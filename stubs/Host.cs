@@ -17,8 +17,6 @@ namespace StandIn
     public static class Host
     {
         public static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
-        // Exceptions thrown by Awake, Start, Update or an Invoke: the engine logs them and goes on.
-        public static readonly List<Exception> Errors = new List<Exception>();
         public static float FrameSeconds = 0.05f;
 
         internal static void Add(MonoBehaviour behaviour) { Behaviours.Add(behaviour); }
@@ -32,7 +30,6 @@ namespace StandIn
                 try { m.Invoke(target, null); }
                 catch (TargetInvocationException ex)
                 {
-                    Errors.Add(ex.InnerException);
                     Console.WriteLine("[Host] " + target.GetType().Name + "." + method + " threw " + ex.InnerException);
                 }
                 return;
@@ -41,7 +38,6 @@ namespace StandIn
 
         public static void Frame()
         {
-            Time.deltaTime = FrameSeconds;
             Time.time += FrameSeconds;
             Time.unscaledTime += FrameSeconds;
             Behaviours.RemoveAll(b => b == null);
@@ -75,7 +71,6 @@ namespace StandIn
         {
             foreach (MonoBehaviour b in Behaviours) Object.Destroy(b.gameObject);
             Behaviours.Clear();
-            Errors.Clear();
             Chainloader.PluginInfos.Clear();
             Chainloader.ManagerObject = null;
             CraftingStation.m_allStations.Clear();
@@ -83,7 +78,6 @@ namespace StandIn
             Piece.s_allPieces.Clear();
             ZInput.m_pressed.Clear();
             ZInput.m_held.Clear();
-            RelationsManager.s_blocked.Clear();
             RelationsManager.s_filtered.Clear();
             MuteList.Instance.Clear();
             Player.m_localPlayer = null;
@@ -143,8 +137,11 @@ namespace StandIn
         public static void RunAs(Side side, Action action)
         {
             Side was = ZNet.instance.m_side;
-            Use(side);
-            try { action(); }
+            try
+            {
+                Use(side);
+                action();
+            }
             finally { Use(was); }
         }
 

@@ -16,10 +16,8 @@ public struct Vector2i
 
 public class EffectList
 {
-    public int m_created;
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID ownerID = default)
     {
-        m_created++;
         return new GameObject[0];
     }
 }

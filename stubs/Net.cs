@@ -32,7 +32,6 @@ public sealed class ZPackage
     public void Write(int data) { m_writer.Write(data); }
     public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
-    public void Write(float data) { m_writer.Write(data); }
     public void Write(string data) { m_writer.Write(data ?? ""); }
     public void Write(byte[] data) { m_writer.Write(data.Length); m_writer.Write(data); }
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
@@ -41,7 +40,6 @@ public sealed class ZPackage
     public int ReadInt() { return m_reader.ReadInt32(); }
     public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public float ReadSingle() { return m_reader.ReadSingle(); }
     public string ReadString() { return m_reader.ReadString(); }
     public byte[] ReadByteArray() { return m_reader.ReadBytes(m_reader.ReadInt32()); }
     public ZDOID ReadZDOID() { return new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32()); }

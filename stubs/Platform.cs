@@ -1,6 +1,6 @@
 // Stand-in for the game's platform layer (Splatform, UserManagement, the mute list and word
 // filter), not the game's code: user ids parsed from "Platform_id" text, a local user, and
-// permission answers from the stand-in's own tables of blocked, muted and filtered users.
+// permission answers from the stand-in's own tables of muted and filtered users.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -69,14 +69,12 @@ namespace UserManagement
 
     public static class RelationsManager
     {
-        public static readonly HashSet<PlatformUserID> s_blocked = new HashSet<PlatformUserID>();
         public static readonly HashSet<PlatformUserID> s_filtered = new HashSet<PlatformUserID>();
 
-        // Blocked and muted users are refused, filtered ones shown through the word filter.
+        // Muted users are refused, filtered ones shown through the word filter.
         public static void CheckPermissionAsync(PlatformUserID user, Permission permission, bool useCache, Action<RelationsManagerPermissionResult> callback)
         {
-            if (s_blocked.Contains(user)) callback(RelationsManagerPermissionResult.Denied_Blocked);
-            else if (MuteList.Instance.Contains(user)) callback(RelationsManagerPermissionResult.Denied_Muted);
+            if (MuteList.Instance.Contains(user)) callback(RelationsManagerPermissionResult.Denied_Muted);
             else if (s_filtered.Contains(user)) callback(RelationsManagerPermissionResult.ForceFilteredForAll);
             else callback(RelationsManagerPermissionResult.Granted);
         }

@@ -190,7 +190,6 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) { m_invokes[methodName] = Time.time + time; }
         public void CancelInvoke(string methodName) { m_invokes.Remove(methodName); }
-        public bool IsInvoking(string methodName) { return m_invokes.ContainsKey(methodName); }
     }
 
     public sealed class Transform : Component
@@ -272,7 +271,6 @@ namespace UnityEngine
     {
         public static float time;
         public static float unscaledTime;
-        public static float deltaTime;
     }
 
     public struct Color

@@ -44,7 +44,6 @@ namespace StandIn
         public readonly List<Recipe> Recipes = new List<Recipe>();
         public readonly CraftingStation Workbench;
         public readonly List<Container> Chests = new List<Container>();
-        public readonly Container FarChest;
         public readonly Container Pile;
         public readonly Smelter Smelter;
         public readonly Fireplace Fire;
@@ -118,7 +117,7 @@ namespace StandIn
             Chests.Add(Chest(new Vector3(3, 0, 0), "Wood", 40, "Resin", 10));
             Chests.Add(Chest(new Vector3(6, 0, 0), "Stone", 30, "CopperOre", 13));
             Chests.Add(Chest(new Vector3(9, 0, 0), "Coal", 20, "RawMeat", 5, "MeadBaseTasty", 3, "Club", 1));
-            FarChest = Chest(new Vector3(40, 0, 0), "Wood", 50);
+            Chest(new Vector3(40, 0, 0), "Wood", 50);
             Pile = Place("wood_stack", new Vector3(-3, 0, 0)).GetComponent<Container>();
             Smelter = Place("piece_smelter", new Vector3(0, 0, 5)).GetComponent<Smelter>();
             Fire = Place("piece_firepit", new Vector3(2, 0, 5)).GetComponent<Fireplace>();

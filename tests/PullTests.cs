@@ -70,6 +70,25 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
+        public void J4_upgrade_pulls_the_next_quality_for_one_craft()
+        {
+            World world = Start.Game();
+            world.Player.m_currentStation = world.Workbench;
+            World.Give(world.Player.GetInventory(), "Club", 1);
+            ItemDrop.ItemData club = world.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "Club");
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(null);
+            gui.m_selectedRecipe = new RecipeDataPair(world.FindRecipe("Club"), club);
+            gui.m_multiCraftAmount = 5;
+            ZInput.m_held.Add("AltPlace");
+            gui.OnCraftPressed();
+            Host.Frames(5);
+            Assert.Equal(2, club.m_quality);
+            Assert.Equal(37, Count(world.Chests[0], "$item_wood"));
+            Assert.Equal(0, world.Player.GetInventory().CountItems("$item_wood"));
+        }
+
+        [Fact]
         public void J5_smelter_takes_one_ore_and_one_fuel_from_the_zone()
         {
             World world = Start.Game();

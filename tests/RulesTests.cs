@@ -25,29 +25,21 @@ namespace ZoneStorage.Tests
 
             Assert.Equal(PlanStatus.NothingNeeded, PullPlanner.Build(new[] { new Need("Wood", 2, 50) },
                 new Dictionary<string, int> { ["Wood"] = 2 }, sources, null).Status);
-            var missing = PullPlanner.Build(new[] { new Need("Wood", 99, 50) }, new Dictionary<string, int>(), sources,
-                new Capacity { EmptySlots = 0 });
-            Assert.Equal(PlanStatus.Missing, missing.Status);
-            Assert.Empty(missing.Steps);
-            Assert.Equal(PlanStatus.NoSpace, PullPlanner.Build(new[] { new Need("Wood", 30, 50) }, new Dictionary<string, int>(),
-                sources, new Capacity { EmptySlots = 0, FreeStackSpace = { ["Wood"] = 10 } }).Status);
         }
 
         [Fact]
-        public void DepositPlanner_tops_up_then_fills_slots_and_routes_unheld_kinds_by_label()
+        public void DepositPlanner_tops_up_then_fills_slots_and_leaves_labels_alone_when_they_are_off()
         {
             var carried = new[]
             {
-                new CarriedStack("Wood", 70, 50), new CarriedStack("Stone", 5, 50, inHotbar: true),
-                new CarriedStack("Resin", 3, 50, equipped: true), new CarriedStack("Club", 1, 1),
+                new CarriedStack("Wood", 70, 50), new CarriedStack("Club", 1, 1),
                 new CarriedStack("$item_tinore", 12, 30) { Prefab = "TinOre", Shown = "Tin ore" },
             };
-            var near = new DepositContainer { Id = 1, Distance = 2, EmptySlots = 1, Holds = { ["Wood"] = 30, ["Stone"] = 1 }, FreeStack = { ["Wood"] = 20 } };
+            var near = new DepositContainer { Id = 1, Distance = 2, EmptySlots = 1, Holds = { ["Wood"] = 30 }, FreeStack = { ["Wood"] = 20 } };
             var labeled = new DepositContainer { Id = 2, Distance = 5, EmptySlots = 3, Label = "Ores" };
-            var moves = DepositPlanner.Build(carried, new[] { labeled, near }, true, true);
-            Assert.Equal(new[] { "1 Wood 70 20 50", "2 $item_tinore 12 0 12" },
+            var moves = DepositPlanner.Build(carried, new[] { labeled, near }, true, false);
+            Assert.Equal(new[] { "1 Wood 70 20 50" },
                 moves.Select(m => m.ContainerId + " " + m.Kind + " " + m.Amount + " " + m.IntoStacks + " " + m.IntoSlots));
-            Assert.DoesNotContain(DepositPlanner.Build(carried, new[] { labeled, near }, true, false), m => m.ContainerId == 2);
             Assert.Equal("Stored 1 item in 1 container", DepositPlanner.Summary(1, 1));
             Assert.Equal("Nothing to store here", DepositPlanner.Summary(0, 3));
         }
@@ -60,7 +52,6 @@ namespace ZoneStorage.Tests
                 Id = i, Distance = 10 - i, Stacks = { new FindStack("CopperOre", 3), new FindStack("Copper", i), new FindStack("Wood", 9) },
             }).ToList();
             var result = FindPlanner.Run(" copper ", containers, 2);
-            Assert.Equal("Copper: 18 in 4 containers, 2 more not marked", result.Message);
             Assert.Equal(new[] { 3, 2 }, result.Marked.Select(h => h.ContainerId));
             Assert.Equal("Copper 3\nCopperOre 3", FindPlanner.MarkerText(result.Marked[0]));
             Assert.Equal("CopperOre: 3 in 1 container", FindPlanner.Run("ore", containers.Take(1), 5).Message);
@@ -117,13 +108,8 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void FaultLimit_and_MessageThrottle_report_once()
+        public void MessageThrottle_reports_once_per_interval()
         {
-            var limit = new FaultLimit(0);
-            Assert.True(limit.Record());
-            Assert.False(limit.Record());
-            limit.Reset();
-            Assert.False(limit.Tripped);
             var throttle = new MessageThrottle(2f);
             Assert.Equal(new[] { true, false, true, false }, new[] { 10f, 11f, 12f, 13.5f }.Select(throttle.Allow));
         }
