@@ -85,9 +85,12 @@ namespace ZoneStorage.Example
                     Console.WriteLine("  owner of " + w[1] + ": " + Containers()[int.Parse(w[1])].m_nview.GetZDO().GetOwner());
                     break;
                 case "as":
-                    if (Net.Find(long.Parse(w[1])) == null) Console.WriteLine("  there is no peer " + w[1]);
-                    else Net.RunAs(Net.Find(long.Parse(w[1])), () => Run(w.Skip(2).ToArray()));
+                {
+                    Side side = Net.Find(long.Parse(w[1]));
+                    if (side == null) Console.WriteLine("  there is no peer " + w[1]);
+                    else Net.RunAs(side, () => Run(w.Skip(2).ToArray()));
                     break;
+                }
                 case "connect": Connect(w[1]); break;
                 case "join": Join(); break;
                 case "leave":

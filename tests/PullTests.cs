@@ -11,6 +11,21 @@ namespace ZoneStorage.Tests
     {
         private static int Count(Container c, string token) { return c.GetInventory().CountItems(token); }
 
+        // Presses craft at the workbench for the recipe, or an upgrade of the given item, with
+        // AltPlace held for a batch of the amount.
+        private static InventoryGui Craft(World world, string item, ItemDrop.ItemData upgrade, int amount)
+        {
+            world.Player.m_currentStation = world.Workbench;
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(null);
+            gui.m_selectedRecipe = new RecipeDataPair(world.FindRecipe(item), upgrade);
+            gui.m_multiCraftAmount = amount;
+            ZInput.m_held.Add("AltPlace");
+            gui.OnCraftPressed();
+            Host.Frames(5);
+            return gui;
+        }
+
         [Fact]
         public void J2_build_pulls_from_the_zone_and_places_at_the_frozen_pose()
         {
@@ -50,14 +65,7 @@ namespace ZoneStorage.Tests
         public void J4_craft_pulls_the_batch_and_DoCrafting_makes_nothing_from_storage_alone()
         {
             World world = Start.Game();
-            world.Player.m_currentStation = world.Workbench;
-            InventoryGui gui = InventoryGui.instance;
-            gui.Show(null);
-            gui.m_selectedRecipe = new RecipeDataPair(world.FindRecipe("ArrowWood"), null);
-            gui.m_multiCraftAmount = 2;
-            ZInput.m_held.Add("AltPlace");
-            gui.OnCraftPressed();
-            Host.Frames(5);
+            InventoryGui gui = Craft(world, "ArrowWood", null, 2);
             Assert.Equal(40, world.Player.GetInventory().CountItems("$item_arrow_wood"));
             Assert.Equal(24, Count(world.Chests[0], "$item_wood"));
             Assert.Equal(0, world.Player.GetInventory().CountItems("$item_wood"));
@@ -73,16 +81,8 @@ namespace ZoneStorage.Tests
         public void J4_upgrade_pulls_the_next_quality_for_one_craft()
         {
             World world = Start.Game();
-            world.Player.m_currentStation = world.Workbench;
-            World.Give(world.Player.GetInventory(), "Club", 1);
-            ItemDrop.ItemData club = world.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "Club");
-            InventoryGui gui = InventoryGui.instance;
-            gui.Show(null);
-            gui.m_selectedRecipe = new RecipeDataPair(world.FindRecipe("Club"), club);
-            gui.m_multiCraftAmount = 5;
-            ZInput.m_held.Add("AltPlace");
-            gui.OnCraftPressed();
-            Host.Frames(5);
+            ItemDrop.ItemData club = World.Give(world.Player.GetInventory(), "Club", 1);
+            Craft(world, "Club", club, 5);
             Assert.Equal(2, club.m_quality);
             Assert.Equal(37, Count(world.Chests[0], "$item_wood"));
             Assert.Equal(0, world.Player.GetInventory().CountItems("$item_wood"));
