@@ -105,9 +105,18 @@ namespace ZoneStorage.Tests
         public void J6_fire_takes_fuel_from_the_zone()
         {
             World world = Start.Game();
+            world.Fire.m_canTurnOff = true;
             world.Fire.Interact(world.Player, false, false);
             Assert.Equal(1f, world.Fire.GetFuel());
             Assert.Equal(39, Count(world.Chests[0], "$item_wood"));
+            // Held use on the burning fire, its wood in a chest another peer owns: the rerun after
+            // the hand-over stays a hold and refuels instead of turning the fire off.
+            world.Chests[0].m_nview.GetZDO().SetOwner(NetworkTests.Peer(world, 2, "Bo").Uid);
+            Host.Frames(2);
+            world.Fire.Interact(world.Player, true, false);
+            Host.Frames(4);
+            Assert.Equal(2f, world.Fire.GetFuel());
+            Assert.False(world.Fire.IsOff());
         }
 
         [Fact]

@@ -98,7 +98,7 @@ internal static class InputPiecePatches
             return PullOne(Plugin.Fireplaces, Plugin.Cfg.Fireplaces, user,
                 __instance.transform.position,
                 new[] { SharedName(__instance.m_fuelItem) },
-                () => { if (__instance != null) __instance.Interact(user, false, alt); });
+                () => { if (__instance != null) __instance.Interact(user, hold, alt); });
         }
     }
 
