@@ -214,7 +214,7 @@ internal static class WoodStackPatches
 
             // Names the destination pile when it is the one refusing the item; otherwise the
             // refusal came from the source pile.
-            FilterRule whichPile = toRule != null && !toRule.Accepts(item.m_shared.m_name, null) ? toRule : fromRule;
+            FilterRule whichPile = toRule != null && !toRule.Accepts(item.m_shared.m_name, item.m_dropPrefab != null ? item.m_dropPrefab.name : null) ? toRule : fromRule;
             if (Player.m_localPlayer != null)
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center, Localization.instance.Localize("Only " + (whichPile.SharedName ?? whichPile.PrefabName) + " fits here"));
             __result = false;
