@@ -1,66 +1,97 @@
+using System;
 using System.Collections.Generic;
-using UnityEngine;
-using PeldeBex.Core;
+using System.Linq;
 
 namespace PeldeBex.ZoneStorage
 {
-    // What a chest holds and how near it is.
-    internal sealed class FindContainer
+    // Finds a wanted item inside a zone. Matching is an OrdinalIgnoreCase Contains on the item's
+    // name, so "Copper" finds Copper, CopperOre and CopperScrap. Kinds are grouped per name.
+    // Nearest containers come first, and at most maxMarkers of them are marked.
+    internal static class FindPlanner
     {
-        /// <summary>
-        /// Id is the chest's index in FindInZone's source list, not a ZDO id.
-        /// </summary>
-        public int Id;
-        public float Distance;
-        public string Label;             // the player's readable label; null for an unlabeled or hidden one
-        public List<FindStack> Stacks = new List<FindStack>();
-    }
-
-    // One stack by its localized name.
-    internal sealed class FindStack
-    {
-        public string Name;
-        public int Count;
-
-        public FindStack(string name, int count)
+        public static bool Matches(string name, string query)
         {
-            Name = name;
-            Count = count;
+            // A null or empty item name never matches, and a query that trims to nothing matches
+            // nothing.
+            if (string.IsNullOrEmpty(name) || query == null) return false;
+            string q = query.Trim();
+            return q.Length > 0 && name.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0;
         }
-    }
 
-    internal sealed class FindKind
-    {
-        public string Name;
-        public int Count;
-    }
+        public static FindResult Run(string query, IEnumerable<FindContainer> containers, int maxMarkers)
+        {
+            var result = new FindResult { Query = (query ?? "").Trim() };
+            // A blank or null query gives no hits and an empty message.
+            if (result.Query.Length == 0) { result.Message = ""; return result; }
+            var overall = new Dictionary<string, int>();
+            // Null containers are dropped. Containers at the same distance are ordered by Id, so
+            // the marked set is the same from one run to the next.
+            var ordered = containers.Where(c => c != null).OrderBy(c => c.Distance).ThenBy(c => c.Id);
+            foreach (FindContainer c in ordered)
+            {
+                var counts = new Dictionary<string, int>();
+                foreach (FindStack s in c.Stacks)
+                {
+                    if (s == null || s.Count <= 0 || !Matches(s.Name, result.Query)) continue;
+                    // Several stacks of one kind in a container add up: Copper 5 and Copper 3 give
+                    // Copper 8.
+                    int had; counts.TryGetValue(s.Name, out had); counts[s.Name] = had + s.Count;
+                }
+                // A container with nothing that matches gets no hit, so Hits.Count counts only
+                // matching containers.
+                if (counts.Count == 0) continue;
+                var hit = new FindHit { ContainerId = c.Id, Distance = c.Distance,
+                    Label = string.IsNullOrEmpty(c.Label) ? null : c.Label, Kinds = Sorted(counts) };
+                foreach (FindKind k in hit.Kinds)
+                {
+                    hit.Total += k.Count;
+                    int before; overall.TryGetValue(k.Name, out before); overall[k.Name] = before + k.Count;
+                }
+                result.Total += hit.Total;
+                result.Hits.Add(hit);
+            }
+            // A negative maxMarkers marks nothing. Every hit past the limit counts as unmarked: 5
+            // hits with a limit of 3 give 3 marked and 2 unmarked.
+            int limit = maxMarkers < 0 ? 0 : maxMarkers;
+            result.Marked = result.Hits.Take(limit).ToList();
+            result.Unmarked = result.Hits.Count - result.Marked.Count;
+            result.Kinds = Sorted(overall);
+            result.Message = Message(result);
+            return result;
+        }
 
-    internal sealed class FindHit
-    {
-        /// <summary>
-        /// The same index as FindContainer.Id, used to find the chest again for its marker.
-        /// </summary>
-        public int ContainerId;
-        public float Distance;
-        public string Label;
-        public int Total;
-        /// <summary>
-        /// Matching kinds in this chest, with their counts.
-        /// </summary>
-        public List<FindKind> Kinds = new List<FindKind>();
-    }
+        // "CopperOre: 13 in 4 containers" when one kind matched, "Wood: 40 in 3 containers"
+        // with the capitalized query when several did.
+        public static string Message(FindResult result)
+        {
+            if (result.Query.Length == 0) return "";
+            if (result.Hits.Count == 0) return "No " + result.Query + " in this zone";
+            string label = result.Kinds.Count == 1 ? result.Kinds[0].Name : Capitalize(result.Query);
+            int n = result.Hits.Count;
+            string text = label + ": " + result.Total + " in " + n + (n == 1 ? " container" : " containers");
+            if (result.Unmarked > 0) text += ", " + result.Unmarked + " more not marked";
+            return text;
+        }
 
-    internal sealed class FindResult
-    {
-        /// <summary>
-        /// Units matched across all chests, marked or not.
-        /// </summary>
-        public int Total;
-        public int Unmarked;             // matching chests over the cap
-        public string Query = "";
-        public List<FindHit> Hits = new List<FindHit>();        // every matching chest
-        public List<FindHit> Marked = new List<FindHit>();     // the hits that get a world text
-        public List<FindKind> Kinds = new List<FindKind>();    // kinds across all matching chests
-        public string Message = "";
+        // The marker text above one container: one line per kind, with its count.
+        public static string MarkerText(FindHit hit)
+        {
+            return string.Join("\n", hit.Kinds.Select(k => k.Name + " " + k.Count).ToArray());
+        }
+
+        public static string Capitalize(string text)
+        {
+            // Null comes back as "", and only the first character changes case.
+            if (string.IsNullOrEmpty(text)) return text ?? "";
+            return char.ToUpperInvariant(text[0]) + text.Substring(1);
+        }
+
+        private static List<FindKind> Sorted(Dictionary<string, int> counts)
+        {
+            // Largest count first, then ordinal name order for equal counts, so Copper 8 comes
+            // before CopperOre 4.
+            return counts.Select(p => new FindKind { Name = p.Key, Count = p.Value })
+                .OrderByDescending(k => k.Count).ThenBy(k => k.Name, StringComparer.Ordinal).ToList();
+        }
     }
 }
