@@ -231,7 +231,7 @@ namespace ZoneStorage.Example
                     var hello = new ZPackage();
                     hello.Write("0.9.0");
                     hello.Write(new byte[0]);
-                    rpc.Invoke(Plugin.Mod.RpcName("Handshake"), hello);
+                    rpc.Invoke(Plugin.Mod.RpcName(VersionHandshake.HandshakeRpc), hello);
                 };
             Net.Connect(client, Net.Current);
             Host.Frames(3);

@@ -26,12 +26,12 @@ namespace PeldeBex.ZoneStorage
 
         private static string LabelKey
         {
-            get { return _labelKey ?? (_labelKey = Plugin.Mod.ZdoKey("Label")); }
+            get { return _labelKey ?? (_labelKey = Plugin.Mod.ZdoKey(Names.LabelKey)); }
         }
 
         private static string AuthorKey
         {
-            get { return _authorKey ?? (_authorKey = Plugin.Mod.ZdoKey("LabelAuthor")); }
+            get { return _authorKey ?? (_authorKey = Plugin.Mod.ZdoKey(Names.LabelAuthorKey)); }
         }
 
         public static bool FeatureOn { get { return Plugin.On(Plugin.Labels, Plugin.Cfg.Labels); } }
@@ -129,7 +129,7 @@ namespace PeldeBex.ZoneStorage
             }
             // The label prompt accepts at most 24 characters. LabelText.Clean still runs on
             // whatever comes back.
-            TextInput.instance.RequestText(new Prompt(container), PromptTopic, 24);
+            TextInput.instance.RequestText(new Prompt(container), PromptTopic, LabelText.MaxLength);
             return true;
         }
 
@@ -195,7 +195,7 @@ namespace PeldeBex.ZoneStorage
             package.Write(authorTag);
             // The field order must match the reads in RPC_SetLabel: protocol, ZDOID, player ID,
             // text, author.
-            ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), Plugin.Mod.RpcName("SetLabel"), package);
+            ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), Plugin.Mod.RpcName(Names.SetLabelRpc), package);
             Log.Debug("Asked owner " + zdo.GetOwner() + " to label chest " + zdo.m_uid + ".");
             // Sent only means the request left. The owner may still refuse it, and no answer comes
             // back.
@@ -229,7 +229,7 @@ namespace PeldeBex.ZoneStorage
             ZRoutedRpc routed = ZRoutedRpc.instance;
             if (routed != null)
             {
-                routed.Register<ZPackage>(Plugin.Mod.RpcName("SetLabel"), RPC_SetLabel);
+                routed.Register<ZPackage>(Plugin.Mod.RpcName(Names.SetLabelRpc), RPC_SetLabel);
             }
         }
 

@@ -81,8 +81,8 @@ internal static class PullTransaction
     {
         var rpc = ZRoutedRpc.instance;
         if (rpc is null) return;
-        rpc.Register<ZPackage>(Plugin.Mod.RpcName("Pull"), RPC_Pull);
-        rpc.Register<ZPackage>(Plugin.Mod.RpcName("PullResult"), RPC_PullResult);
+        rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.PullRpc), RPC_Pull);
+        rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.PullResultRpc), RPC_PullResult);
         // The machine can be reused for another session: answers from the last one would satisfy
         // ids that this session reuses, and a transaction left over by an interrupted UI flow
         // would block the next one.
@@ -247,7 +247,7 @@ internal static class PullTransaction
         pkg.Write(player.GetPlayerID());
         pkg.Write(zdo.m_uid);
         // The request is routed to the chest's current owner, the only peer that can hand it over.
-        ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), Plugin.Mod.RpcName("Pull"), pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), Plugin.Mod.RpcName(Names.PullRpc), pkg);
         Log.Debug($"Asked owner {zdo.GetOwner()} to hand over chest {zdo.m_uid} (request {step.RequestId}).");
         return false;
     }
@@ -449,7 +449,7 @@ internal static class PullTransaction
         pkg.Write(requestId);
         pkg.Write(granted);
         pkg.Write(revision);
-        ZRoutedRpc.instance.InvokeRoutedRPC(target, Plugin.Mod.RpcName("PullResult"), pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(target, Plugin.Mod.RpcName(Names.PullResultRpc), pkg);
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ namespace ZoneStorage.Tests
             Container chest = world.Chests[0];
             void Ask(byte protocol, long id, long playerId)
             {
-                Net.RunAs(bo, () => ZRoutedRpc.instance.InvokeRoutedRPC(world.Main.Uid, Plugin.Mod.RpcName("Pull"), PullRequest(protocol, id, playerId, chest)));
+                Net.RunAs(bo, () => ZRoutedRpc.instance.InvokeRoutedRPC(world.Main.Uid, Plugin.Mod.RpcName(Names.PullRpc), PullRequest(protocol, id, playerId, chest)));
                 Host.Frames(2);
             }
 
@@ -104,7 +104,7 @@ namespace ZoneStorage.Tests
             });
             Host.Frames(2);
             Assert.Equal("Bo's box", ZoneStorageControl.GetLabel(chest));
-            Assert.Equal(bo.UserId.ToString(), chest.m_nview.GetZDO().GetString(Plugin.Mod.ZdoKey("LabelAuthor")));
+            Assert.Equal(bo.UserId.ToString(), chest.m_nview.GetZDO().GetString(Plugin.Mod.ZdoKey(Names.LabelAuthorKey)));
 
             void Label(Side from, long playerId, string text, string author)
             {
@@ -114,7 +114,7 @@ namespace ZoneStorage.Tests
                 pkg.Write(playerId);
                 pkg.Write(text);
                 pkg.Write(author);
-                Net.RunAs(from, () => ZRoutedRpc.instance.InvokeRoutedRPC(world.Main.Uid, Plugin.Mod.RpcName("SetLabel"), pkg));
+                Net.RunAs(from, () => ZRoutedRpc.instance.InvokeRoutedRPC(world.Main.Uid, Plugin.Mod.RpcName(Names.SetLabelRpc), pkg));
             }
             Label(bo, world.Player.GetPlayerID(), "Mine now", "");
             Host.Frames(2);

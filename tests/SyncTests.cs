@@ -54,7 +54,7 @@ namespace ZoneStorage.Tests
                 var hello = new ZPackage();
                 hello.Write("0.9.0");
                 hello.Write(new byte[0]);
-                rpc.Invoke(Plugin.Mod.RpcName("Handshake"), hello);
+                rpc.Invoke(Plugin.Mod.RpcName(VersionHandshake.HandshakeRpc), hello);
             };
             Net.Connect(other, world.Main);
             Side bo = Net.AddSide(2, "Steam_76561100000000002", false, true);
