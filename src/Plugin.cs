@@ -21,7 +21,7 @@ namespace PeldeBex.ZoneStorage
         internal static PatchGroup Fireplaces;
         internal static PatchGroup Cooking;
         internal static PatchGroup WoodStacks;
-        internal static PatchGroup Network;
+        internal static PatchGroup Handshake;
         internal static PatchGroup PullNetwork;
         internal static PatchGroup Labels;
 
@@ -55,8 +55,8 @@ namespace PeldeBex.ZoneStorage
 
             // The handshake is patched before any feature. If it fails, nothing else is patched.
             VersionHandshake.Init(Mod, Synced);
-            Network = PatchGroup.Apply(Mod, "Handshake", VersionHandshake.PatchClasses);
-            if (!Network.Applied)
+            Handshake = PatchGroup.Apply(Mod, "Handshake", VersionHandshake.PatchClasses);
+            if (!Handshake.Applied)
             {
                 Log.Error("The version handshake could not be patched. Zone Storage stays off, "
                     + "because it is not safe without it.");
@@ -117,7 +117,7 @@ namespace PeldeBex.ZoneStorage
                 // Update.
                 try
                 {
-                    ((Character)Player.m_localPlayer)?.Message(MessageHud.MessageType.TopLeft, TickBrokenMessage);
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, TickBrokenMessage);
                 }
                 catch (Exception)
                 {

@@ -19,7 +19,7 @@ namespace ZoneStorage.Tests
         {
             Start.Game();
             Assert.True(Start.Logged("PeldeBex Zone Storage 1.0.0 loaded."));
-            Assert.All(new[] { Plugin.Network, Plugin.PullNetwork, Plugin.WoodStacks, Plugin.Labels, Plugin.Requirements,
+            Assert.All(new[] { Plugin.Handshake, Plugin.PullNetwork, Plugin.WoodStacks, Plugin.Labels, Plugin.Requirements,
                 Plugin.Building, Plugin.Crafting, Plugin.Smelters, Plugin.Fireplaces, Plugin.Cooking }, g => Assert.True(g.Applied));
             string cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, "com.garletor.peldebex.zonestorage.cfg"));
             Assert.Contains("Enabled = true", cfg);
@@ -31,7 +31,7 @@ namespace ZoneStorage.Tests
         {
             Start.Game(() => Plugin.Cfg.Enabled.Value = false);
             Assert.True(Start.Logged("Disabled in config"));
-            Assert.Null(Plugin.Network);
+            Assert.Null(Plugin.Handshake);
             Assert.Empty(Start.PatchOwners());
         }
 
