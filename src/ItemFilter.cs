@@ -38,8 +38,8 @@ namespace PeldeBex.ZoneStorage
         }
     }
 
-    // The pure parts of WoodStackFilter: turning the config's Map string into rules, and deciding
-    // whether a drop may land in a mapped pile.
+    // The pure parts of the pile filter in WoodStackPatches: turning the config's Map string into
+    // rules, and deciding whether a drop may land in a mapped pile.
     internal static class ItemFilter
     {
         // The piles mapped by default, as piece:item pairs.

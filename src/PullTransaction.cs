@@ -687,8 +687,8 @@ internal static class PullTransaction
                 byContainer[move.ContainerId] = caps = new Dictionary<string, int>();
                 order.Add(move.ContainerId);
             }
-            caps.TryGetValue(move.Kind, out var so);
-            caps[move.Kind] = so + move.Amount;
+            caps.TryGetValue(move.Kind, out var planned);
+            caps[move.Kind] = planned + move.Amount;
         }
 
         var active = new Active { Purpose = Purpose.Deposit };
