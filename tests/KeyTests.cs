@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ZoneStorage.Tests
 {
-    // J9, J10, J11, J16: the keys and the calls for other code, in single player.
+    // The deposit, zone and find keys and the calls for other code, in single player.
     public class KeyTests
     {
         private static ItemDrop.ItemData Put(Player player, string item, int amount, int x, int y)
@@ -24,7 +24,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J9_deposit_stores_kinds_where_they_are_held_and_keeps_hotbar_and_equipped()
+        public void Deposit_stores_kinds_where_they_are_held_and_keeps_hotbar_and_equipped()
         {
             World world = Start.Game();
             Put(world.Player, "Wood", 30, 0, 1);
@@ -65,7 +65,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J10_zone_circles_show_in_build_mode_and_hide_on_leaving_it()
+        public void Zone_circles_show_in_build_mode_and_hide_on_leaving_it()
         {
             World world = Start.Game();
             Plugin.Cfg.ShowZones.Value = true;
@@ -77,7 +77,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J11_find_tells_counts_and_marks_the_nearest_then_an_empty_entry_clears()
+        public void Find_tells_counts_and_marks_the_nearest_then_an_empty_entry_clears()
         {
             World world = Start.Game();
             Plugin.Cfg.FindMaxMarkers.Value = 1;
@@ -97,7 +97,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J16_StorageAt_lists_the_zone_nearest_first_and_a_bound_lock_keeps_a_stack()
+        public void StorageAt_lists_the_zone_nearest_first_and_a_bound_lock_keeps_a_stack()
         {
             World world = Start.Game();
             var containers = new List<Container>();

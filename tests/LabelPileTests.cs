@@ -8,13 +8,13 @@ using Xunit;
 
 namespace ZoneStorage.Tests
 {
-    // J12 on the chest owner's machine, and J13 mapped piles.
+    // Chest labels on the chest owner's machine, and mapped piles.
     public class LabelPileTests
     {
         private const string GameHover = "Chest\n[<color=yellow><b>E</b></color>] Open (Shift + E: stack all)";
 
         [Fact]
-        public void J12_owner_labels_a_chest_and_hover_shows_it_or_the_hidden_notice()
+        public void Owner_labels_a_chest_and_hover_shows_it_or_the_hidden_notice()
         {
             World world = Start.Game();
             Container chest = world.Chests[0];
@@ -54,7 +54,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J13_a_built_pile_stores_only_its_item_and_serves_a_pull()
+        public void A_built_pile_stores_only_its_item_and_serves_a_pull()
         {
             World world = Start.Game();
             Container pile = world.Place("wood_stack", new Vector3(-3, 0, 3)).GetComponent<Container>();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ZoneStorage.Tests
 {
-    // J8 and the routed J12: a second peer in this process, its side run by the stand-in network.
+    // Hand-overs and routed labels: a second peer in this process, its side run by the stand-in network.
     public class NetworkTests
     {
         internal static Side Peer(World world, long uid, string name, string userId = null)
@@ -28,7 +28,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J8_pull_and_deposit_through_chests_another_peer_owns()
+        public void Pull_and_deposit_through_chests_another_peer_owns()
         {
             World world = Start.Game();
             Side bo = Peer(world, 2, "Bo");
@@ -92,7 +92,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J12_a_label_from_another_peer_is_written_by_the_owner_after_its_checks()
+        public void A_label_from_another_peer_is_written_by_the_owner_after_its_checks()
         {
             World world = Start.Game();
             Side bo = Peer(world, 2, "Bo");

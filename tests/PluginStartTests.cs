@@ -15,7 +15,7 @@ namespace ZoneStorage.Tests
     public class PluginStartTests
     {
         [Fact]
-        public void J1_start_binds_config_applies_every_group_and_logs_loaded()
+        public void Start_binds_config_applies_every_group_and_logs_loaded()
         {
             Start.Game();
             Assert.True(Start.Logged("PeldeBex Zone Storage 1.0.0 loaded."));

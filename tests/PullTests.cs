@@ -6,7 +6,8 @@ using Xunit;
 
 namespace ZoneStorage.Tests
 {
-    // J2-J7: materials in zone chests, none carried; each job through the plug-in's patches.
+    // Building, crafting and the stations: materials in zone chests, none carried; each through
+    // the plug-in's patches.
     public class PullTests
     {
         private static int Count(Container c, string token) { return c.GetInventory().CountItems(token); }
@@ -27,7 +28,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J2_build_pulls_from_the_zone_and_places_at_the_frozen_pose()
+        public void Build_pulls_from_the_zone_and_places_at_the_frozen_pose()
         {
             World world = Start.Game();
             Quaternion turn = Quaternion.Yaw(90);
@@ -43,7 +44,7 @@ namespace ZoneStorage.Tests
         }
     
         [Fact]
-        public void J3_requirements_and_rows_count_zone_storage_but_never_quality_items()
+        public void Requirements_and_rows_count_zone_storage_but_never_quality_items()
         {
             World world = Start.Game();
             World.Give(world.Player.GetInventory(), "Wood", 2);
@@ -62,7 +63,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J4_craft_pulls_the_batch_and_DoCrafting_makes_nothing_from_storage_alone()
+        public void Craft_pulls_the_batch_and_DoCrafting_makes_nothing_from_storage_alone()
         {
             World world = Start.Game();
             InventoryGui gui = Craft(world, "ArrowWood", null, 2);
@@ -78,7 +79,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J4_upgrade_pulls_the_next_quality_for_one_craft()
+        public void Upgrade_pulls_the_next_quality_for_one_craft()
         {
             World world = Start.Game();
             ItemDrop.ItemData club = World.Give(world.Player.GetInventory(), "Club", 1);
@@ -89,7 +90,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J5_smelter_takes_one_ore_and_one_fuel_from_the_zone()
+        public void Smelter_takes_one_ore_and_one_fuel_from_the_zone()
         {
             World world = Start.Game();
             world.Smelter.OnAddOre(null, world.Player, null);
@@ -102,7 +103,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J6_fire_takes_fuel_from_the_zone()
+        public void Fire_takes_fuel_from_the_zone()
         {
             World world = Start.Game();
             world.Fire.m_canTurnOff = true;
@@ -120,7 +121,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J7_cooking_station_and_fermenter_take_their_input_from_the_zone()
+        public void Cooking_station_and_fermenter_take_their_input_from_the_zone()
         {
             World world = Start.Game();
             world.Fire.Interact(world.Player, false, false);

@@ -8,8 +8,9 @@ using Xunit;
 
 namespace ZoneStorage.Tests
 {
-    // J14, J15, J17: this side is the server; peers are clients in this process. Every side reads
-    // the one config file, so a client's own file value is set while acting as that client.
+    // Synced settings, the version handshake and the config API: this side is the server; peers
+    // are clients in this process. Every side reads the one config file, so a client's own file
+    // value is set while acting as that client.
     public class SyncTests
     {
         private static T Api<T>(string name) { return (T)Plugin.Synced.Api[name]; }
@@ -22,7 +23,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J14_the_servers_values_hold_on_a_client_until_it_leaves()
+        public void The_servers_values_hold_on_a_client_until_it_leaves()
         {
             World world = Start.Game();
             Side bo = NetworkTests.Peer(world, 2, "Bo");
@@ -43,7 +44,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J15_only_a_peer_with_the_same_version_is_admitted()
+        public void Only_a_peer_with_the_same_version_is_admitted()
         {
             World world = Start.Game();
             Side plain = Net.AddSide(3, "Steam_76561100000000003", false, false);
@@ -70,7 +71,7 @@ namespace ZoneStorage.Tests
         }
 
         [Fact]
-        public void J17_the_config_api_describes_lists_and_changes_settings()
+        public void The_config_api_describes_lists_and_changes_settings()
         {
             World world = Start.Game();
             const string key = "WoodStacks.WoodStackWidth";
