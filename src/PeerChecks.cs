@@ -73,8 +73,7 @@ namespace PeldeBex.ZoneStorage
             if (string.IsNullOrEmpty(author) || author == "host") return true;
             try
             {
-                var id = new Splatform.PlatformUserID(author);
-                return id.IsValid;
+                return new Splatform.PlatformUserID(author).IsValid;
             }
             catch (Exception)
             {
